@@ -1,8 +1,8 @@
 using System;
-using Sm.Core;
+using Britevex.Core;
 using Britevex.Post.Connection;
 using System.IO;
-using Sm.Objects;
+using Britevex.Objects;
 
 namespace Britevex.Post.Filters
 {

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using Sm.Core;
-using Sm.Objects;
-using Sm.Server;
+using Britevex.Core;
+using Britevex.Objects;
+using Britevex.Server;
 
 namespace Britevex.Post.Filters
 {

@@ -6,10 +6,10 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data;
 
-using Sm.Core;
-using Sm.Core.Util;
-using Sm.Objects;
-using Sm.Server.Database;
+using Britevex.Core;
+using Britevex.Core.Util;
+using Britevex.Objects;
+using Britevex.Server.Database;
 using Britevex.Post.Connection;
 using Britevex.Post.VirtualPackage;
 using Britevex.Post.VirtualPackage.Objects;

@@ -6,8 +6,8 @@ using System.Globalization;
 using System.Linq;
 using System.Xml;
 using System.Xml.Schema;
-using Sm.Core;
-using Sm.Objects;
+using Britevex.Core;
+using Britevex.Objects;
 
 namespace Britevex.Post.Filters
 {

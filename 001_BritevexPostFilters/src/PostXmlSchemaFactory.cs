@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using System.Xml.Schema;
-using Sm.Core;
-using Sm.Objects;
-using Sm.Server;
+using Britevex.Core;
+using Britevex.Objects;
+using Britevex.Server;
 
 namespace Britevex.Post.Filters
 {

@@ -7,12 +7,12 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using Oracle.ManagedDataAccess.Client;
-using Sm.Core;
-using Sm.Interfaces;
-using Sm.Objects;
-using Sm.Objects.References;
-using Sm.Server;
-using Sm.Server.Database;
+using Britevex.Core;
+using Britevex.Interfaces;
+using Britevex.Objects;
+using Britevex.Objects.References;
+using Britevex.Server;
+using Britevex.Server.Database;
 
 namespace Britevex.Post.Filters
 {

@@ -1,5 +1,5 @@
 using System;
-using Sm.Core;
+using Britevex.Core;
 
 namespace Britevex.Post.Filters.Utd
 {

@@ -1,5 +1,5 @@
 namespace Britevex.Post.Filters.Utd {
-	using Sm.Server.Database;
+	using Britevex.Server.Database;
 	using Britevex.Post;
 
 

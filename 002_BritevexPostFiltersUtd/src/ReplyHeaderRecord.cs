@@ -1,6 +1,6 @@
 using System;
-using Sm.Core;
-using Sm.Objects;
+using Britevex.Core;
+using Britevex.Objects;
 
 namespace Britevex.Post.Filters.Utd
 {
@@ -9,7 +9,7 @@ namespace Britevex.Post.Filters.Utd
 	/// </summary>
 	public class ReplyHeaderRecord
 	{
-		public SupermagObject SupermagObject;
+		public SupermagObject ZentemexObject;
 		public DateTime DocDate;
 		public DateTime? DocDateWI;
 		public UtdExchangeState Result;

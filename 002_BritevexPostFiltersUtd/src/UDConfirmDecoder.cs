@@ -1,9 +1,9 @@
 using System;
 using System.Linq;
 using System.Text;
-using Sm.Core;
-using Sm.Objects;
-using Sm.Server.Database;
+using Britevex.Core;
+using Britevex.Objects;
+using Britevex.Server.Database;
 
 namespace Britevex.Post.Filters.Utd
 {

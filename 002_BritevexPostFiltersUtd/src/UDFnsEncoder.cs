@@ -4,11 +4,11 @@ namespace Britevex.Post.Filters.Utd {
 	using System.Data;
 	using System.IO;
 
-	using Sm.Core;
-	using Sm.Objects;
+	using Britevex.Core;
+	using Britevex.Objects;
 	using Britevex.Post;
-	using Sm.Server;
-	using Sm.Server.Database;
+	using Britevex.Server;
+	using Britevex.Server.Database;
 
 	/// <summary>
 	/// Builds one tax-service format writer per encoded document; SaveAll writes each one to its

@@ -3,10 +3,10 @@ namespace Britevex.Post.Filters.Utd {
 	using System.Data;
 	using System.Xml;
 	using Britevex.Post.Filters.Xml;
-	using Sm.Core;
-	using Sm.Objects;
-	using Sm.Server;
-	using Sm.Server.Database;
+	using Britevex.Core;
+	using Britevex.Objects;
+	using Britevex.Server;
+	using Britevex.Server.Database;
 
 	/// <summary>
 	/// Writes UD documents into the package XML and marks each one as unloaded in the database.

@@ -105,7 +105,7 @@ namespace Britevex.Post.Filters.Utd
 			}
 			
 			ReplyHeaderRecord headerRecord = new ReplyHeaderRecord();
-			headerRecord.SupermagObject = postObject.Id;
+			headerRecord.ZentemexObject = postObject.Id;
 			headerRecord.DocDate = Convert.ToDateTime(rowSmDocuments[MemWBAlias.CreatedAt]);
 			headerRecord.Result = result;
 			headerRecord.SupplierDoc = Convert.ToString(rowSMWayBillsExt[MemWBAlias.SupplierDoc]);
@@ -232,7 +232,7 @@ namespace Britevex.Post.Filters.Utd
 		/// </summary>
 		private bool GetUseUCD(DataTable docPropsTable)
 		{
-			DataRow[] rows = docPropsTable.Select("PARAMNAME=" + SafeString.ToDotNetSqlString("System.UseUCD"));
+			DataRow[] rows = docPropsTable.Select("PARAMNAME=" + Safe.ToDotNetSqlString("System.UseUCD"));
 			if (Safe.IsEmpty(rows)) return false;
 			return (Convert.ToString(rows[0][MemWBAlias.ParamValue]) == "УКД");
 		}

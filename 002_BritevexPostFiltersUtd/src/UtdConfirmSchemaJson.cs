@@ -6,10 +6,10 @@ namespace Britevex.Post.Filters.Utd {
 	using System.Text;
 	using Newtonsoft.Json;
 	using Newtonsoft.Json.Schema;
-	using Sm.Core;
-	using Sm.Server;
-	using Sm.Server.Database;
-	using Sm.Objects;
+	using Britevex.Core;
+	using Britevex.Server;
+	using Britevex.Server.Database;
+	using Britevex.Objects;
 
 	/// <summary>
 	/// Reads a supplier's JSON confirmation schema and reports which optional header blocks and

@@ -3,14 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Xml;
-using Sm.Core;
-using Sm.Objects;
+using Britevex.Core;
+using Britevex.Objects;
 using Britevex.Post.Connection;
 using Britevex.Post.Filters.Json;
 using Britevex.Post.Filters.Xml;
 using Britevex.Post.VirtualPackage;
-using Sm.Server;
-using Sm.Server.Database;
+using Britevex.Server;
+using Britevex.Server.Database;
 
 namespace Britevex.Post.Filters.Utd {
 	[ComVisible(true), Guid("2C4497BE-A3F1-45AD-BBF5-A7820F5FB1FF")]

@@ -40,7 +40,7 @@ namespace Britevex.Post.Filters.Utd
 			AppendChild(_root);
 
 			_root.Attributes.Append(CreateAttributeSimple("ВерсФорм", "5.01"));
-			_root.Attributes.Append(CreateAttributeSimple("ВерсПрог", "Супермаг+ " + CheckSupermagVersion.FormatVersion(new SupermagVersion())));
+			_root.Attributes.Append(CreateAttributeSimple("ВерсПрог", "Супермаг+ " + CheckZentemexVersion.FormatVersion(new ZentemexVersion())));
 		}
 
 		public void AppendReply(ReplyHeaderRecord data)

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Xml;
-using Sm.Core;
-using Sm.Objects;
+using Britevex.Core;
+using Britevex.Objects;
 using Britevex.Post.Filters.Xml;
 
 namespace Britevex.Post.Filters.Utd
