@@ -15,6 +15,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Xml;
 using System.Xml.Linq;
 using Britevex.Core;
 using Britevex.Post.VirtualPackage.Objects;
@@ -48,7 +49,9 @@ namespace Britevex.Post.VirtualPackage
 
 		public void Open(string path, int timeout, bool readOnly)
 		{
-			XElement root = XDocument.Load(path).Root;
+			XElement root;
+			using (XmlReader reader = XmlReader.Create(path, new XmlReaderSettings { CheckCharacters = false }))
+				root = XDocument.Load(reader).Root;
 			foreach (XElement element in root.Element("Objects").Elements("Object"))
 			{
 				var id = new ZentemexObject((string)element.Attribute("Type"), (string)element.Attribute("Id"));
@@ -96,6 +99,9 @@ namespace Britevex.Post.VirtualPackage
 		public void Close()
 		{
 			var written = new HashSet<ZentemexObject>();
+			// Marks carry group separators (0x1D), which XML 1.0 text can't hold: they are written as
+			// character references.
+			using XmlWriter writer = XmlWriter.Create(_path, new XmlWriterSettings { CheckCharacters = false, Indent = true });
 			new XElement("VirtualPackage",
 				new XAttribute("Created", _created.ToString("s")),
 				new XAttribute("DbaseVersion", _dbaseVersion ?? ""),
@@ -112,7 +118,7 @@ namespace Britevex.Post.VirtualPackage
 					new XAttribute("Id", f.ObjectId),
 					new XAttribute("Table", f.TableName),
 					new XAttribute("Column", f.ColumnName)))))
-				.Save(_path);
+				.Save(writer);
 		}
 
 		internal XElement GetContent(ZentemexObject id)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -24,7 +23,7 @@ namespace Britevex.Post.Filters.Json
         private readonly IFilterLog _logHelper;
         private readonly IPostJsonSchemaFactory _schemaFactory;
         // schema name -> table -> columns the package filled (registered as fill data)
-        private Dictionary<string, Dictionary<string, HashSet<string>>> _filled =
+        private readonly Dictionary<string, Dictionary<string, HashSet<string>>> _filled =
             new Dictionary<string, Dictionary<string, HashSet<string>>>();
 
         /// <summary>
