@@ -1209,9 +1209,7 @@ namespace Britevex.Post.Filters
 				{
 					if (!reader.Read())
 						throw new BaseException("Контрагент с GLN = [{0}] не найден", clientGLN);
-					// The ID is read as int, so client IDs above int range would not fit here even
-					// though the method returns long.
-					result = reader.GetInt(0);
+					result = reader.GetLong(0);
 					if (reader.Read())
 						throw new BaseException("Найдено несколько контрагентов с GLN = [{0}]", clientGLN);
 				}
@@ -1257,10 +1255,8 @@ namespace Britevex.Post.Filters
 					// same smallest GLN make the choice impossible.
 					while (reader.Read())
 					{
-						// Reset for each extra row; it is set again only when this row gives a GLN
-						// that is new or smaller, so rows without GLN leave -2 when the first row
-						// also had none.
-						result = -2;
+						if (string.IsNullOrEmpty(gln))
+							result = -2;
 						string gln2 = reader.GetString(1);
 						if (!string.IsNullOrEmpty(gln2))
 						{

@@ -96,7 +96,7 @@ namespace Britevex.Post.Filters.Utd {
 				}
 			}
 			writer.AppendSpecItem(
-				Convert.ToInt32(specRow["DISPLAYITEM"]), name, UtdArticleKey.Barcode, barcode, Convert.ToDecimal(specRow["QUANTITY"]),
+				Convert.ToInt32(specRow["DISPLAYITEM"]), barcode, UtdArticleKey.Barcode, name, Convert.ToDecimal(specRow["QUANTITY"]),
 				SafeConvert.ToNDecimal(specRow["ITEMPRICENOTAX"]), SafeConvert.ToNDecimal(specRow["TOTALPRICENOTAX"]), Convert.ToInt32(specRow["VATRATE"]), SafeConvert.ToNDecimal(specRow["VATSUM"]) ?? 0M,
 				SafeConvert.ToNDecimal(specRow["TOTALPRICE"]), listMarkCodes);
 		}

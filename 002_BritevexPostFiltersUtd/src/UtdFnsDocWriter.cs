@@ -287,14 +287,14 @@ namespace Britevex.Post.Filters.Utd
 		/// <summary>
 		/// The name is built on first access from the two ids, the current day and a new GUID, then
 		/// cached for this instance. For example:
-		/// ON_NSCHFDOPPOKMАRK_&lt;supplier&gt;_&lt;our&gt;_20240131_&lt;GUID&gt;, all upper-cased.
+		/// ON_NSCHFDOPPOKMARK_&lt;supplier&gt;_&lt;our&gt;_20240131_&lt;GUID&gt;, all upper-cased.
 		/// </summary>
 		public string ConfirmPackageName
 		{
 			get
 			{
 				if (string.IsNullOrEmpty(_packageName))
-					_packageName = ("ON_NSCHFDOPPOKMАRK_" + _supplierUtdId + "_" + _ourUtdId + "_" + DateTime.Today.ToString("yyyyMMdd") + "_" + Guid.NewGuid().ToString()).ToUpperInvariant();
+					_packageName = ("ON_NSCHFDOPPOKMARK_" + _supplierUtdId + "_" + _ourUtdId + "_" + DateTime.Today.ToString("yyyyMMdd") + "_" + Guid.NewGuid().ToString()).ToUpperInvariant();
 				return _packageName;
 			}
 		}
@@ -308,7 +308,7 @@ namespace Britevex.Post.Filters.Utd
 			get
 			{
 				if (string.IsNullOrEmpty(_packageName))
-					_packageName = ("ON_NSCHFDOPPRMАRK_" + _supplierUtdId + "_" + _ourUtdId + "_" + DateTime.Today.ToString("yyyyMMdd") + "_" + Guid.NewGuid().ToString()).ToUpperInvariant();
+					_packageName = ("ON_NSCHFDOPPRMARK_" + _supplierUtdId + "_" + _ourUtdId + "_" + DateTime.Today.ToString("yyyyMMdd") + "_" + Guid.NewGuid().ToString()).ToUpperInvariant();
 				return _packageName;
 			}
 		}

@@ -100,7 +100,7 @@ namespace Britevex.Post.Filters.Utd
 
 						new JProperty("SUPPLIERDOC", data.SupplierDoc),
 						new JProperty("SUPPLIERINVOICE", data.SupplierInvoice),
-						new JProperty("SUPPLINVOICECREATE", JsonSafeConvert.ToSchemaType(data.DocDate, new JSchema { Type = JSchemaType.String, Format = "date-time" }, "SUPPLINVOICECREATE")),
+						new JProperty("SUPPLINVOICECREATE", JsonSafeConvert.ToSchemaType(data.SupplierInvoiceDate, new JSchema { Type = JSchemaType.String, Format = "date-time" }, "SUPPLINVOICECREATE")),
 						new JProperty("SUPPLIERCORRECTINVOICE", data.SupplierCorrectInvoice)
 						);
 			}
@@ -116,7 +116,7 @@ namespace Britevex.Post.Filters.Utd
 
 						new JProperty("SUPPLIERDOC", data.SupplierDoc),
 						new JProperty("SUPPLIERINVOICE", data.SupplierInvoice),
-						new JProperty("SUPPLINVOICECREATE", JsonSafeConvert.ToSchemaType(data.DocDate, new JSchema { Type = JSchemaType.String, Format = "date-time" }, "SUPPLINVOICECREATE")),
+						new JProperty("SUPPLINVOICECREATE", JsonSafeConvert.ToSchemaType(data.SupplierInvoiceDate, new JSchema { Type = JSchemaType.String, Format = "date-time" }, "SUPPLINVOICECREATE")),
 						new JProperty("SUPPLIERCORRECTINVOICE", data.SupplierCorrectInvoice)
 						);
 			}

@@ -2,6 +2,7 @@
 // parameters its filter has there.
 using System;
 using System.Collections.Generic;
+using System.IO;
 
 namespace Britevex.Post
 {
@@ -22,8 +23,10 @@ namespace Britevex.Post
 		public PostLocationRecord(string title, string inDir, string outDir, string commentary)
 		{
 			Title = title;
-			InputDirectory = inDir;
-			OutputDirectory = outDir;
+			// The host's folders are full paths, which the filters combine file names with; a
+			// relative one (the example's data) is taken as a full path from the current folder.
+			InputDirectory = Path.GetFullPath(inDir);
+			OutputDirectory = Path.GetFullPath(outDir);
 		}
 
 		public string Title { get; }

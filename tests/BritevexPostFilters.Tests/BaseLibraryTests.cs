@@ -180,34 +180,34 @@ namespace BritevexPostFilters.Tests
                 + body + "</xs:schema>";
         }
 
-        public void LogError(Exception exception)
+        void IFilterLog.LogError(Exception exception)
         {
             _errors.Add(exception.Message);
         }
 
-        public void LogError(Exception exception, ZentemexObject postObjectId)
+        void IFilterLog.LogError(Exception exception, ZentemexObject postObjectId)
         {
             _errors.Add(exception.Message);
         }
 
-        public void AddError(Exception exception)
+        void IPostReplyClient.AddError(Exception exception)
         {
             _errors.Add(exception.Message);
         }
 
-        public void AddError(ZentemexObject id, Exception exception)
+        void IPostReplyClient.AddError(ZentemexObject id, Exception exception)
         {
             _errors.Add(exception.Message);
         }
 
-        public bool NeedRegisterTable(string tableName, string xmlSchemaName, ZentemexObject schemaKey)
+        bool IRegisterFillData.NeedRegisterTable(string tableName, string xmlSchemaName, ZentemexObject schemaKey)
         {
             return xmlSchemaName == "UI" && tableName == "SMDOCUMENTS";
         }
 
-        public bool NeedRegisterColumn(string tableName, string columnName, string xmlSchemaName, ZentemexObject schemaKey)
+        bool IRegisterFillData.NeedRegisterColumn(string tableName, string columnName, string xmlSchemaName, ZentemexObject schemaKey)
         {
-            return NeedRegisterTable(tableName, xmlSchemaName, schemaKey) && columnName == "ID";
+            return tableName == "SMDOCUMENTS" && xmlSchemaName == "UI" && columnName == "ID";
         }
     }
 }

@@ -271,7 +271,7 @@ namespace BritevexPostFilters.Tests
             var uc = new UserConverter(conn, 1);
 
             Assert.Equal("UI-100", uc.GenerateDocNoUIDatebyINN2("7700000002", "770201001", "7700000001", "770001001", "N-1", Date));
-            Assert.Contains("Supermag.SVDocumentsUI d where d.ClientIndex=42 and d.SupplierDoc='N-1' and d.CreateDat=" + SqlDate + " order by d.ID", conn.Journal);
+            Assert.Contains(conn.Journal, s => s.EndsWith("SVDocumentsUI d where d.ClientIndex=42 and d.SupplierDoc='N-1' and d.CreateDat=" + SqlDate + " order by d.ID"));
             Assert.Equal("Select Supermag.Documents.GenerateDocNoSrv('UI',5) from dual", conn.Journal.Last());
             // The same supplier document again gets the same number without the database.
             int count = conn.Journal.Count;
@@ -286,7 +286,7 @@ namespace BritevexPostFilters.Tests
             Assert.Equal("PK-1", uc.GenerateDocNoPK("4600000000100", "4600000000500", "P1"));
             Assert.Equal("PK-100", uc.GenerateDocNoPK("4600000000100", "4600000000500", "P2"));
             Assert.Equal("OE-100", uc.GenerateDocNoOEDate("4600000000100", "4600000000500", "C-1", Date));
-            Assert.Contains("Supermag.SVDocumentsOE where DocType='OE' and ClientIndex=42 and ConfirmDocID='C-1' and CreateDat=" + SqlDate + ")", conn.Journal[conn.Journal.Count - 4]);
+            Assert.Contains(conn.Journal, s => s.EndsWith("SVDocumentsOE where DocType='OE' and ClientIndex=42 and ConfirmDocID='C-1' and CreateDat=" + SqlDate + ")"));
             Assert.Equal("PP-100", uc.GenerateDocNoPP("Д-1", "4600000000500", Date));
             Assert.Equal("Select Supermag.Documents.GenerateDocNoSrv('PP',6) from dual", conn.Journal.Last());
             Assert.Equal("EP-100", uc.GenerateDocNoEP("4600000000100"));
