@@ -579,7 +579,7 @@ namespace Britevex.Post.Filters.Utd
 		{
 			RegisterTable("UI", tableName);
 			for (int i = 0; i < columnNames.Length; i++) {
-				RegisterTableColumn("WE", tableName, columnNames[i]);
+				RegisterTableColumn("UI", tableName, columnNames[i]);
 			}
 		}
 
