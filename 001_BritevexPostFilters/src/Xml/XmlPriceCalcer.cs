@@ -1,38 +1,19 @@
 using System;
 using System.Collections.Generic;
-using Britevex.Interfaces;
-using Britevex.Objects;
 using Britevex.Server.Database;
 
 namespace Britevex.Post.Filters.Xml
 {
     /// <summary>
-    /// The price calculator of one connection: its scheme and reference data are loaded on first use.
+    /// The price calculator of one connection, which the filter hands to its decoders.
     /// </summary>
     public class XmlPriceCalcer
     {
         private readonly OracleTransConn _connection;
-        private XmlPriceCalcerData _data;
-        private CalcerRecObject _calcer;
 
         public XmlPriceCalcer(OracleTransConn connection)
         {
             _connection = connection;
-        }
-
-        /// <summary>
-        /// Recalculates the specification prices of a document by its PRICEROUNDMODE.
-        /// </summary>
-        public void Calculate(PostObject postObject, IXmlWarningLogger warningLogger)
-        {
-            if (_calcer == null)
-            {
-                _data = new XmlPriceCalcerData(_connection);
-                Britevex.Server.CalcerSchemeLoader.LoadScheme(_connection);
-                _calcer = new CalcerRecObject();
-                _calcer.LoadScheme(_connection);
-            }
-            new PriceDocument(_connection, postObject, _data, warningLogger).Calculate(_calcer, null);
         }
     }
 
