@@ -18,13 +18,12 @@ namespace Britevex.Post.Filters.Json
     /// Декодер JSON пакета обмена {"PACKAGE": {"name", "POSTOBJECT": [{"TYPE": {"TABLE": [{поля}]}}]}}
     /// в виртуальный пакет
     /// </summary>
-    public class JsonDecoder : IRegisterFillData
+    public class JsonDecoder
     {
         private readonly IFilterLog _logHelper;
         private readonly IPostJsonSchemaFactory _schemaFactory;
-        // schema name -> table -> columns the package filled (registered as fill data)
-        private readonly Dictionary<string, Dictionary<string, HashSet<string>>> _filled =
-            new Dictionary<string, Dictionary<string, HashSet<string>>>();
+        // The tables and columns the package filled, registered as fill data.
+        private readonly FillDataRegister _filled = new FillDataRegister();
 
         /// <summary>
         /// Only for reading a package (Load, GetPostObjectsInfo): no database, no schemas.
@@ -82,7 +81,7 @@ namespace Britevex.Post.Filters.Json
                 throw new InvalidOperationException("Не загружен JSON пакет с почтовыми объектами");
             _filled.Clear();
             using (var factory = new PostObjectSchemeFactory(DbConnection))
-            using (var list = new FilterPostObjectList(_logHelper, this, factory.DbaseVersion.ToString()))
+            using (var list = new FilterPostObjectList(_logHelper, _filled, factory.DbaseVersion.ToString()))
             {
                 foreach (JObject joPostObject in PostObjects)
                 {
@@ -112,11 +111,7 @@ namespace Britevex.Post.Filters.Json
         /// </summary>
         protected JSchema GetTablesSchema(PostJsonSchema postSchema, ZentemexObject postObjectId)
         {
-            string name = PostJsonSchema.SchemaNameById(postObjectId);
-            JSchema result;
-            if (!postSchema.PostObjectSchema.Properties.TryGetValue(name, out result))
-                throw new BaseException("В JSON схеме {0} не описан объект {1}", postSchema.Name, name);
-            return result;
+            return postSchema.TablesSchema(postObjectId);
         }
 
         /// <summary>
@@ -139,7 +134,7 @@ namespace Britevex.Post.Filters.Json
                 var jaRows = joTables[table.Key] as JArray;
                 if (dt == null || jaRows == null)
                     continue;
-                var columns = Filled(postSchema.Name, table.Key);
+                var columns = _filled.Columns(postSchema.Name, table.Key);
                 foreach (JObject joRow in jaRows)
                 {
                     var row = dt.NewRow();
@@ -195,31 +190,6 @@ namespace Britevex.Post.Filters.Json
             var jaRows = joTables == null ? null : joTables.PropertyValues().FirstOrDefault() as JArray;
             var joRow = jaRows != null && jaRows.Count > 0 ? jaRows[0] as JObject : null;
             return (joRow == null ? null : (string)joRow["ID"]) ?? "";
-        }
-
-        private HashSet<string> Filled(string schemaName, string tableName)
-        {
-            Dictionary<string, HashSet<string>> tables;
-            if (!_filled.TryGetValue(schemaName, out tables))
-                _filled.Add(schemaName, tables = new Dictionary<string, HashSet<string>>());
-            HashSet<string> columns;
-            if (!tables.TryGetValue(tableName, out columns))
-                tables.Add(tableName, columns = new HashSet<string>());
-            return columns;
-        }
-
-        bool IRegisterFillData.NeedRegisterTable(string tableName, string xmlSchemaName, ZentemexObject schemaKey)
-        {
-            Dictionary<string, HashSet<string>> tables;
-            return _filled.TryGetValue(xmlSchemaName, out tables) && tables.ContainsKey(tableName);
-        }
-
-        bool IRegisterFillData.NeedRegisterColumn(string tableName, string columnName, string xmlSchemaName, ZentemexObject schemaKey)
-        {
-            Dictionary<string, HashSet<string>> tables;
-            HashSet<string> columns;
-            return _filled.TryGetValue(xmlSchemaName, out tables) && tables.TryGetValue(tableName, out columns)
-                && columns.Contains(columnName);
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Schema;
-using Britevex.Core;
 using Britevex.Server.Database;
 
 namespace Britevex.Post.Filters.Json
@@ -51,9 +50,7 @@ namespace Britevex.Post.Filters.Json
         {
             var postSchema = _schemaFactory.GetSchemaByName(postObjectInfo.SchemaName);
             string name = PostJsonSchema.SchemaNameById(postObject.Id);
-            JSchema tablesSchema;
-            if (!postSchema.PostObjectSchema.Properties.TryGetValue(name, out tablesSchema))
-                throw new BaseException("В JSON схеме {0} не описан объект {1}", postSchema.Name, name);
+            JSchema tablesSchema = postSchema.TablesSchema(postObject.Id);
             var joTables = new JObject();
             foreach (var tableSchema in tablesSchema.Properties)
             {

@@ -41,6 +41,18 @@ namespace Britevex.Post.Filters.Json
         }
 
         /// <summary>
+        /// The tables of a post object: TABLE -> array schema whose Items[0] is the row.
+        /// </summary>
+        public JSchema TablesSchema(ZentemexObject postObjectId)
+        {
+            string name = SchemaNameById(postObjectId);
+            JSchema result;
+            if (!PostObjectSchema.Properties.TryGetValue(name, out result))
+                throw new BaseException("В JSON схеме {0} не описан объект {1}", Name, name);
+            return result;
+        }
+
+        /// <summary>
         /// Deep copy: callers add and remove properties on the clone without touching the cached schema.
         /// </summary>
         public virtual PostJsonSchema Clone()

@@ -17,12 +17,11 @@ namespace Britevex.Post.Filters.Xml
     /// by the post schemas. The constructor only loads the XML, so receipts (REPLY) and notices
     /// (APPERAK) load as well and the caller can look at the DOM, and change it, first.
     /// </summary>
-    public class XmlFilterDocumentDecoder : XmlFilterDocument, IRegisterFillData, IPostFilterDecoder
+    public class XmlFilterDocumentDecoder : XmlFilterDocument, IPostFilterDecoder
     {
         private readonly bool _fieldAbsence;
-        // Schema name -> table -> columns filled by the package, for IRegisterFillData.
-        private readonly Dictionary<string, Dictionary<string, HashSet<string>>> _fillData =
-            new Dictionary<string, Dictionary<string, HashSet<string>>>(StringComparer.OrdinalIgnoreCase);
+        // The tables and columns filled by the package, registered as fill data.
+        private readonly FillDataRegister _fillData = new FillDataRegister();
         private IOracleDatabase _database;
         // The rows of the object being built, handed to GetPostObject.
         private DataSet _source;
@@ -70,7 +69,7 @@ namespace Britevex.Post.Filters.Xml
             _fillData.Clear();
             using (PostObjectSchemeFactory factory = new PostObjectSchemeFactory(database))
             {
-                FilterPostObjectList list = new FilterPostObjectList(LogHelper, this, factory.DbaseVersion.ToString());
+                FilterPostObjectList list = new FilterPostObjectList(LogHelper, _fillData, factory.DbaseVersion.ToString());
                 foreach (XmlNode postObject in this.FindNode(TagPackage, true).FindNodes(TagPostObject))
                 {
                     foreach (XmlNode dsNode in postObject.ChildNodes)
@@ -207,9 +206,6 @@ namespace Britevex.Post.Filters.Xml
                 }
             }
             Converter.PostObject = null;
-            Dictionary<string, HashSet<string>> fillTables;
-            if (!_fillData.TryGetValue(schema.Name, out fillTables))
-                _fillData.Add(schema.Name, fillTables = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase));
             foreach (DataTable table in result.Tables)
             {
                 List<XmlSchemaElement> fields = fieldsOf[table];
@@ -235,9 +231,7 @@ namespace Britevex.Post.Filters.Xml
                 }
                 if (_fieldAbsence && table.Rows.Count == 0)
                     continue;
-                HashSet<string> fillColumns;
-                if (!fillTables.TryGetValue(table.TableName, out fillColumns))
-                    fillTables.Add(table.TableName, fillColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+                HashSet<string> fillColumns = _fillData.Columns(schema.Name, table.TableName);
                 for (int c = 0; c < fields.Count; c++)
                 {
                     if (!_fieldAbsence || present[table].Contains(fields[c].Name) || GetFunction(fields[c], true).Length != 0 ||
@@ -246,19 +240,6 @@ namespace Britevex.Post.Filters.Xml
                 }
             }
             return result;
-        }
-
-        bool IRegisterFillData.NeedRegisterTable(string tableName, string xmlSchemaName, ZentemexObject schemaKey)
-        {
-            Dictionary<string, HashSet<string>> tables;
-            return _fillData.TryGetValue(xmlSchemaName, out tables) && tables.ContainsKey(tableName);
-        }
-
-        bool IRegisterFillData.NeedRegisterColumn(string tableName, string columnName, string xmlSchemaName, ZentemexObject schemaKey)
-        {
-            Dictionary<string, HashSet<string>> tables;
-            HashSet<string> columns;
-            return _fillData.TryGetValue(xmlSchemaName, out tables) && tables.TryGetValue(tableName, out columns) && columns.Contains(columnName);
         }
     }
 }
