@@ -94,9 +94,8 @@ namespace BritevexPostFilters.Tests
             Assert.Equal("SMDOCUMENTS", master);
             Assert.Equal(new[] { new ZentemexObject("UI", "D1\t64"), new ZentemexObject("UI", "D2\t65") }, ids);
 
-            // The database's scheme of UI: here the same tables, beside the (absent) answers file.
-            source.WriteXmlSchema(Path.Combine(dir, "UI.xsd"));
-            using (var db = new OracleDb("Data Source=" + Path.Combine(dir, "answers.json")))
+            // The database's scheme of UI: here the same tables.
+            using (var db = TestHost.Database(source))
             using (var schemes = new PostObjectSchemeFactory(db))
             using (var postObject = new PostObject(schemes, ids[1]))
             {
@@ -112,8 +111,6 @@ namespace BritevexPostFilters.Tests
         [Fact]
         public void VirtualPackageIsReadAndWrittenBack()
         {
-            string answers = TestHost.Connection(TestHost.Answer("SMDbVersion", "VERSION", new object[] { "7.1" })).AnswersFile;
-            string dir = Path.GetDirectoryName(answers);
             var scheme = new DataSet("UI");
             DataTable documents = scheme.Tables.Add("SMDOCUMENTS");
             documents.Columns.Add("ID", typeof(string));
@@ -121,7 +118,7 @@ namespace BritevexPostFilters.Tests
             DataTable spec = scheme.Tables.Add("SMSPEC");
             spec.Columns.Add("DOCID", typeof(string));
             spec.Columns.Add("ITEMID", typeof(string));
-            scheme.WriteXmlSchema(Path.Combine(dir, "UI.xsd"));
+            string dir = Directory.CreateTempSubdirectory().FullName;
             string input = Path.Combine(dir, "IN.SVP"), output = Path.Combine(dir, "OUT.SVP");
             File.WriteAllText(input, @"<VirtualPackage Created=""2024-05-01T10:00:00"" DbaseVersion=""7.1"" Comment=""""><Objects>
     <Object Type=""OA"" Id=""1"" Action=""Synchronize"" />
@@ -132,7 +129,7 @@ namespace BritevexPostFilters.Tests
     <Object Type=""SY"" Id=""1"" Action=""Synchronize"" />
 </Objects><FillData /></VirtualPackage>");
 
-            using (var db = new OracleDb("Data Source=" + answers))
+            using (var db = TestHost.Database(scheme, TestHost.Answer("SMDbVersion", "VERSION", new object[] { "7.1" })))
             using (var read = new FilterPostObjectList(this, input, db))
             {
                 Assert.Equal(2, read.Count);

@@ -24,15 +24,12 @@ namespace BritevexPostFilters.Tests
         [Fact]
         public void DecoderFillsAbsentPropertiesFromSchemaDefaults()
         {
-            // The post-object scheme (DB tables) lives beside the database stand-in's answers file.
-            string dir = Directory.CreateTempSubdirectory().FullName;
             var scheme = new DataSet("UI");
             var table = scheme.Tables.Add("SMDOCUMENTS");
             table.Columns.Add("ID", typeof(string));
             table.Columns.Add("OPCODE", typeof(int));
             table.Columns.Add("CREATEDAT", typeof(DateTime));
             table.Columns.Add("TOTALSUM", typeof(decimal));
-            scheme.WriteXmlSchema(Path.Combine(dir, "UI.xsd"));
             var schema = new PostJsonSchema("UI", JSchema.Parse(@"{""properties"":{""PACKAGE"":{""properties"":{""POSTOBJECT"":{""type"":""array"",
                 ""items"":{""properties"":{""UI"":{""properties"":{""SMDOCUMENTS"":{""type"":""array"",""items"":{""properties"":{
                 ""ID"":{""type"":""string""},""OPCODE"":{""type"":""integer"",""default"":64},
@@ -40,7 +37,7 @@ namespace BritevexPostFilters.Tests
                 ""TOTALSUM"":{""anyOf"":[{""type"":""number""},{""type"":""null""}],""default"":1}}}}}}}}}}}}}"));
             var data = JObject.Parse(@"{""UI"":{""SMDOCUMENTS"":[{""ID"":""7"",""CREATEDAT"":""2024-03-01T10:20:00"",""TOTALSUM"":""12.50"",""EXTRA"":1}]}}");
 
-            using (var db = new OracleDb("Data Source=" + Path.Combine(dir, "answers.json")))
+            using (var db = TestHost.Database(scheme))
             using (var factory = new PostObjectSchemeFactory(db))
             using (var postObject = new Probe().Decode(data, new ZentemexObject("UI", "7"), factory, schema))
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -42,9 +43,22 @@ namespace BritevexPostFilters.Tests
         // A connection answered by the given answers only.
         public static OracleTransConn Connection(params JObject[] answers)
         {
+            return new OracleTransConn(WriteAnswers(answers));
+        }
+
+        // A database answered by the given answers, whose post-object scheme of UI is the given DataSet.
+        public static OracleDb Database(DataSet uiScheme, params JObject[] answers)
+        {
+            string file = WriteAnswers(answers);
+            uiScheme.WriteXmlSchema(Path.Combine(Path.GetDirectoryName(file), "UI.xsd"));
+            return new OracleDb("Data Source=" + file);
+        }
+
+        private static string WriteAnswers(JObject[] answers)
+        {
             string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "answers.json");
             File.WriteAllText(file, new JArray(answers).ToString());
-            return new OracleTransConn(file);
+            return file;
         }
 
         // The example's data in a folder of its own: the given answers come before the example's,

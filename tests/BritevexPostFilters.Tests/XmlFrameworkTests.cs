@@ -32,9 +32,8 @@ namespace BritevexPostFilters.Tests
         [Fact]
         public void FunctionsResolveFieldsLiteralsComplexFieldsAndParams()
         {
-            var connection = new OracleTransConn(TempFile("answers.json", @"[
-                {""match"": ""SMClientInfo where ID=5"", ""columns"": [""INN""], ""rows"": [[""7701""]]},
-                {""match"": ""Barcode='4600000000024'"", ""columns"": [""ARTICLE""], ""rows"": [[""A2""]]}]"));
+            var connection = TestHost.Connection(TestHost.Answer("SMClientInfo where ID=5", "INN", new object[] { "7701" }),
+                TestHost.Answer("Barcode='4600000000024'", "ARTICLE", new object[] { "A2" }));
             var converter = new UserConverter(connection, 1);
             var content = new DataSet("UI");
             DataTable documents = content.Tables.Add("SMDOCUMENTS");
@@ -83,10 +82,7 @@ namespace BritevexPostFilters.Tests
             DataTable spec = scheme.Tables.Add("SMSPECWE");
             foreach (string column in new[] { "QUANTITY", "ITEMPRICE", "ITEMPRICENOTAX", "TOTALPRICE", "TOTALPRICENOTAX", "VATRATE" })
                 spec.Columns.Add(column, typeof(decimal));
-            string answers = TempFile("answers.json", "[]");
-            scheme.WriteXmlSchema(Path.Combine(Path.GetDirectoryName(answers), "UI.xsd"));
-
-            using (var database = new OracleDb("Data Source=" + answers))
+            using (var database = TestHost.Database(scheme))
             using (var factory = new PostObjectSchemeFactory(database))
             using (var postObject = new PostObject(factory, new ZentemexObject("UI", "1")))
             {
