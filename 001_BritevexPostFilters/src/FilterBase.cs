@@ -185,6 +185,7 @@ namespace Britevex.Post.Filters
             }
             catch (Exception x)
             {
+                CloseDbaseConnection();
                 ServerErrorHandler.LogException(x);
                 throw;
             }
@@ -290,9 +291,9 @@ namespace Britevex.Post.Filters
                 CheckOnCoding(outputVirtualPackage, inputPhysicalPackage);
                 try
                 {
-                    // Starts true so that an exception from DecodePackageImpl still triggers
-                    // SaveBack in finally; only an explicit false result keeps the input file.
-                    bool result = true;
+                    // Starts false so that an exception from DecodePackageImpl keeps the input
+                    // file; only a true result triggers SaveBack in finally.
+                    bool result = false;
                     try
                     {
                         return result = DecodePackageImpl(new FilterArguments(sourceId, inputPhysicalPackage, outputVirtualPackage, postReply));

@@ -97,8 +97,8 @@ namespace Britevex.Post.Filters
                 {
                     throw new BaseException(String.Format("Число ошибок превысило {0}. Создание пакета «{1}» завершено.", _maxErrorCount, Path.GetFileName(OutputPackage)));
                 }
-                // The message names the output package for reading as well.
-                throw new BaseException(String.Format("Число ошибок превысило {0}. Чтение пакета «{1}» завершено.", _maxErrorCount, Path.GetFileName(OutputPackage)));
+                // For reading, the message names the input package being read.
+                throw new BaseException(String.Format("Число ошибок превысило {0}. Чтение пакета «{1}» завершено.", _maxErrorCount, Path.GetFileName(InputPackage)));
             }
         }
 

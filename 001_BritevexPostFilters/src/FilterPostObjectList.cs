@@ -91,8 +91,7 @@ namespace Britevex.Post.Filters
 
 			_logHelper = logHelper;
 			// This constructor loads nothing; objects come only through Add or AddPartial, and
-			// _document must be set, because RegisterFillData calls it for every non-delete
-			// object.
+			// _document is set, so RegisterFillData asks it for every non-delete object.
 			_document = document;
 			_dbaseVersion = dbaseVersion;
 			_objects = new List<KeyValuePair<FilterPostObjectInfo, PostObject>>();
@@ -137,6 +136,7 @@ namespace Britevex.Post.Filters
 				{ //Список отсортирован по объекту.
 				  //Если последний же объект, то объединяем его, иначе - занос нового.
 					ConcatenatePostObjects(_objects[_objects.Count - 1].Value, postObject);
+					DisposableObject.SafeDispose(postObject);
 				}
 				else
 				{ _objects.Add(new KeyValuePair<FilterPostObjectInfo, PostObject>(key, postObject)); }
@@ -275,18 +275,20 @@ namespace Britevex.Post.Filters
 		{
 			//Регистрация всех типов Fill данных для объекта.
 			DataSet ds = postObject.Content;
+			if(ds == null)
+			{ return; }
 			for (int i = 0; i < ds.Tables.Count; ++i)
 			{
 				DataTable dt = ds.Tables[i];
 				// A table is registered if the document asks for it or the object info allows it;
-				// each column is checked the same way.
-				if( _document.NeedRegisterTable(dt.TableName, objectInfo.SchemaName, postObject.Scheme.Key) ||
+				// each column is checked the same way. A list loaded from a package has no document.
+				if( (_document != null && _document.NeedRegisterTable(dt.TableName, objectInfo.SchemaName, postObject.Scheme.Key)) ||
 					objectInfo.AllowRegisterFillData(dt.TableName)
 					)
 				{
 					for (int j = 0; j < dt.Columns.Count; ++j)
 					{
-						if(_document.NeedRegisterColumn(dt.TableName, dt.Columns[j].ColumnName, objectInfo.SchemaName, postObject.Scheme.Key) ||
+						if((_document != null && _document.NeedRegisterColumn(dt.TableName, dt.Columns[j].ColumnName, objectInfo.SchemaName, postObject.Scheme.Key)) ||
 							objectInfo.AllowRegisterFillData(dt.TableName, dt.Columns[j].ColumnName)
 							)
 						{
@@ -326,8 +328,8 @@ namespace Britevex.Post.Filters
 			IVirtualPackageWriter writer
 			)
 		{
-			// Objects with no content are not serialized, but their Fill registration and action
-			// record are still written.
+			// Objects with no content are not serialized and register no Fill data, but their
+			// action record is still written.
 			if(postObject.Content == null)
 			{ return; }
 			
@@ -417,8 +419,10 @@ namespace Britevex.Post.Filters
 					catch(Exception exc)
 					{ _owner._logHelper.LogError(exc, kvp.Key.Id); }
 				}
-				// Clearing after the write lets the next portion start fresh; objects that failed
-				// are logged and dropped, not retried.
+				// Clearing after the write lets the next portion start fresh; the written objects
+				// are released, and objects that failed are logged and dropped, not retried.
+				for (int i = 0; i < _owner._objects.Count; ++i)
+				{ DisposableObject.SafeDispose(_owner._objects[i].Value); }
 				_owner._objects.Clear();
 			}
 

@@ -157,6 +157,14 @@ namespace BritevexPostFilters.Tests
             Assert.Null(objects[1].Element("Content"));
             Assert.Equal(new[] { "SMDOCUMENTS.ID", "SMSPEC.ITEMID" }, package.Element("FillData").Elements().Select(t => t.Attribute("Table").Value + "." + t.Attribute("Column").Value));
             Assert.Empty(_errors);
+
+            // A list read from a package is saved back without a fill-data register: each object keeps its action record.
+            string copy = Path.Combine(dir, "COPY.SVP");
+            using (var db = TestHost.Database(scheme, TestHost.Answer("SMDbVersion", "VERSION", new object[] { "7.1" })))
+            using (var read = new FilterPostObjectList(this, input, db))
+                read.Save(copy, "Копия");
+            Assert.Equal(new[] { "D1", "D2" }, XDocument.Load(copy).Root.Element("Objects").Elements().Select(o => o.Attribute("Id").Value));
+            Assert.Empty(_errors);
         }
 
         [Fact]
@@ -167,7 +175,7 @@ namespace BritevexPostFilters.Tests
             log.LogError(new HiddenException());
             log.LogError(new BaseException("вторая"));
             var error = Assert.Throws<BaseException>(() => log.LogError(new BaseException("третья")));
-            Assert.Equal("Число ошибок превысило 2. Чтение пакета «P1.SVP» завершено.", error.Message);
+            Assert.Equal("Число ошибок превысило 2. Чтение пакета «UTD1.XML» завершено.", error.Message);
             Assert.Equal(new[] { "первая", "вторая", "третья" }, _errors);
         }
 

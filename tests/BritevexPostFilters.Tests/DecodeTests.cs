@@ -288,10 +288,14 @@ namespace BritevexPostFilters.Tests
         {
             using var host = new TestHost(Params(1, "XML", docExchId: null), Params(2, "CSV"));
             host.Open();
-            Assert.False(Decode(host, 1, host.Put(1, "ui-document.xml")).Result);
+            string xml = host.Put(1, "ui-document.xml"), json = host.Put(2, "ui-document.json");
+            Assert.False(Decode(host, 1, xml).Result);
             string foreign = File.ReadAllText(Path.Combine(TestHost.Samples, "fns-ui-document.xml"), Win1251).Replace("ИдПол=\"" + OurId, "ИдПол=\"2BM-6311098765-631101001-00001");
-            Assert.False(Decode(host, 3, Write(host, 3, "foreign.xml", foreign, Win1251)).Result);
-            Assert.False(Decode(host, 2, host.Put(2, "ui-document.json")).Result);
+            string fns = Write(host, 3, "foreign.xml", foreign, Win1251);
+            Assert.False(Decode(host, 3, fns).Result);
+            Assert.False(Decode(host, 2, json).Result);
+            // A refused package stays in its folder as it came: neither deleted nor renamed.
+            Assert.All(new[] { xml, fns, json }, path => Assert.True(File.Exists(path)));
             Assert.Equal(new[]
             {
                 "Не задан параметр фильтра УПД «Собственный идентификатор участника документооборота»",
