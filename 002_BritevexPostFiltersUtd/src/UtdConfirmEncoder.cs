@@ -183,9 +183,8 @@ namespace Britevex.Post.Filters.Utd
 				ourselfClientName = string.Empty;
 			headerRecord.OurselfClientName = ourselfClientName;
 
-			// Convert.ToInt32 throws on a null Location, even though the location lookup above
-			// tolerates null.
-			int locID = Convert.ToInt32(rowSmDocuments[MemWBAlias.Location]);
+			// A null Location is kept as null, as the location lookup above tolerates it.
+			int? locID = SafeConvert.ToNInt32(rowSmDocuments[MemWBAlias.Location]);
 
             headerRecord.DocDateWI = ReadDocDateWI(postObject.Id.ObjectId);
 			
@@ -370,7 +369,7 @@ namespace Britevex.Post.Filters.Utd
 		/// it passes 8000 characters to limit its size. Earlier chunks run before PostCISMarcoIn,
 		/// so TTMarks must still hold them when that call runs.
 		/// </summary>
-		private void PostMarco(int location, IEnumerable<string> marks)
+		private void PostMarco(int? location, IEnumerable<string> marks)
 		{
 			using (OracleSafeTransaction trans = new OracleSafeTransaction(_connection))
 			{
@@ -435,10 +434,8 @@ namespace Britevex.Post.Filters.Utd
 			}
 			else
 			{
-				// Here placeholder 3 serves both the second WI state and the WE state, and the UI
-				// type and ID are placeholders 4 and 5.
-				sqlDocWI = SqlText.Format("Select max(WI.ID) from Supermag.SMDocuments WI, Supermag.SMCommonBases BWI, Supermag.SMDocuments WE, Supermag.SMCommonBases BUI where WI.DocType={0:S} and WE.DocType={1:S} and BWI.DocType=WI.DocType and BWI.ID=WI.ID and WI.DocState in ({2:N},{3:N}) and BWI.BaseDocType=WE.DocType and BWI.BaseID=WE.ID and WE.DocState={3:N} and BUI.BaseDocType=WE.DocType and BUI.BaseID=WE.ID and BUI.DocType={4:S} and BUI.ID={5:S}",
-				                          ClassAlias.WI, ClassAlias.WE, DocState.Accepted, DocState.Realized, ClassAlias.UI, postObject.Id.ObjectId);
+				sqlDocWI = SqlText.Format("Select max(WI.ID) from Supermag.SMDocuments WI, Supermag.SMCommonBases BWI, Supermag.SMDocuments WE, Supermag.SMCommonBases BUI where WI.DocType={0:S} and WE.DocType={1:S} and BWI.DocType=WI.DocType and BWI.ID=WI.ID and WI.DocState in ({2:N},{3:N}) and BWI.BaseDocType=WE.DocType and BWI.BaseID=WE.ID and WE.DocState={4:N} and BUI.BaseDocType=WE.DocType and BUI.BaseID=WE.ID and BUI.DocType={5:S} and BUI.ID={6:S}",
+				                          ClassAlias.WI, ClassAlias.WE, DocState.Accepted, DocState.Realized, DocState.None, ClassAlias.UI, postObject.Id.ObjectId);
 			}
 			_docWI = OracleRunner.ExecuteScalar<string>(sqlDocWI, _connection);
 		}
@@ -541,16 +538,16 @@ namespace Britevex.Post.Filters.Utd
 					
 					if (!string.IsNullOrEmpty(markCode))
 					{
-						// For every non-weight OSU article in the map, each mark adds one to that
-						// spec item's pack count. Non-OSU marks go to the first article that owns
-						// the spec item.
+						// For the non-weight OSU article that owns the spec item, each mark adds one
+						// to that spec item's pack count. Non-OSU marks go to the first article that
+						// owns the spec item.
 						foreach (string article in specMap.Keys)
 						{
 							ReplyArticleRecord articleRecord = specMap[article];
 
 							if (articleRecord.IsOSU)
 							{
-								if (specMap[article].MeasType != 0 /*весовой*/)
+								if (specMap[article].MeasType != 0 /*весовой*/ && articleRecord.SpecRecords.ContainsKey(specItem))
 								{
 									if (packetsForOsu.ContainsKey(specItem))
 										packetsForOsu[specItem] += 1;

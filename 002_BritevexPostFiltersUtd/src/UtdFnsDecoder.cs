@@ -275,7 +275,7 @@ namespace Britevex.Post.Filters.Utd
 							vatRate = 20;
 							break;
 						// The calculated-rate forms map to the same percentage as the plain forms.
-						case "10/110%":
+						case "10/110":
 							vatRate = 10;
 							break;
 						case "18/118":

@@ -270,6 +270,7 @@ namespace Britevex.Post.Filters.Utd
             SupplierInvoice = supplierInvoice;
             SupplierInvoiceDate = supplierInvoiceDate;
             Result = result;
+            _acceptedItems = new List<UDConfirmItem>();
         }
 
         public SupermagObject Id

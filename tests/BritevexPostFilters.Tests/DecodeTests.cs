@@ -197,7 +197,9 @@ namespace BritevexPostFilters.Tests
             // SaveBak off: the input is deleted.
             Assert.False(File.Exists(json) || File.Exists(Path.ChangeExtension(json, ".BAK")));
 
-            string fns = host.Put(3, "fns-ui-document.xml");
+            // The coffee's rate in its calculated form.
+            string fns = Write(host, 3, "fns-ui-document.xml", File.ReadAllText(Path.Combine(TestHost.Samples, "fns-ui-document.xml"), Win1251)
+                .Replace("НалСт=\"20%\" СтТовУчНал=\"720.00\"", "НалСт=\"10/110\" СтТовУчНал=\"660.00\""), Win1251);
             decoded = Decode(host, 3, fns);
             Assert.True(decoded.Result);
             svp = Svp(decoded.Output);
@@ -207,6 +209,7 @@ namespace BritevexPostFilters.Tests
             Assert.Equal(new[] { "101", "212", "102" }, new[] { "OURSELFCLIENT", "SHIPPER", "CONSIGNEE" }.Select(c => Values(svp, "SMWAYBILLSEXT", c).Single()));
             Assert.Equal(new[] { "10045", "10078" }, Values(svp, "SMSPECWE", "ARTICLE"));
             Assert.Equal(new[] { "150.00", "120.00" }, Values(svp, "SMSPECWE", "ITEMPRICENOTAX"));
+            Assert.Equal(new[] { "20", "10" }, Values(svp, "SMSPECWE", "VATRATE"));
             Assert.Equal(new[] { "4600439931256", "4600439931256" }, Values(svp, "SMSPECTOBACCOWE", "BARCODE"));
             // Every column the decoder sets is registered as fill data of the UI schema.
             Assert.Contains("CONSIGNEE", Filled(svp, "SMWAYBILLSEXT"));

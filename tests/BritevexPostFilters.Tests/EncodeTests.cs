@@ -74,6 +74,11 @@ namespace BritevexPostFilters.Tests
             Assert.Equal("14.03.2024", (string)info.Element("СодФХЖ4").Attribute("ДатаСчФИнфПр"));
             Assert.Equal("1", (string)info.Descendants("КодСодОпер").Single().Attribute("КодИтога"));
             Assert.DoesNotContain(host.Journal, s => s.Contains("TTMarks") || s.Contains("SMSpec "));
+
+            // A document without a location is confirmed all the same.
+            svp = Svp(host, "ui-confirm.SVP", doc => doc.Descendants("LOCATION").Single().Remove());
+            Assert.Equal("1", (string)XDocument.Load(Encode(host, 1, svp).Single()).Root.Element("REPLY").Element("RESULT"));
+            Assert.Empty(host.Errors);
         }
 
         [Fact]
@@ -87,7 +92,10 @@ namespace BritevexPostFilters.Tests
             string xsd = File.ReadAllText(Path.Combine(schemas, "UICONFIRM.XSD"));
             xsd = Regex.Replace(xsd, @"\s*<xs:element name=""((OUR)?CLIENT\w+|LOCATIONGLN|ITEMPRICE|TOTALPRICE)""[^>]*/>", "");
             File.WriteAllText(Path.Combine(schemas, "UICONFIRM.XSD"), xsd.Replace("\"SUPPLIERARTICLE\"", "\"BARCODE\""));
-            using var host = new TestHost(WI.Append(Params(1, "XML", schemas, Mode)).ToArray());
+            // Location 2 works with the supplier's invoice: there the WI is the one made from the WE in
+            // state None that the UI is based on.
+            JObject[] byWE = { TestHost.Answer("WE.DocState=2 and", "ID", new object[] { "00904" }), TestHost.Answer("WE.DocState=", "ID") };
+            using var host = new TestHost(byWE.Concat(WI).Append(Params(1, "XML", schemas, Mode)).ToArray());
             host.Open();
 
             // A realized document is rejected with the WI's lines; its marks go to the mark register.
@@ -125,6 +133,16 @@ namespace BritevexPostFilters.Tests
             xml = XDocument.Load(Encode(host, 1, Path.Combine(TestHost.Samples, "ui-confirm.SVP")).Single()).Root.Element("REPLY");
             Assert.Equal("1", (string)xml.Element("RESULT"));
             Assert.Equal(2, xml.Descendants("ITEM").Count());
+
+            // Both articles OSU-marked and sold by the piece: each counts the packs of its own item only.
+            var osu = (JObject)WI[2].DeepClone();
+            foreach (JArray row in osu["rows"])
+                row[15] = 1;
+            using var osuHost = new TestHost(new[] { osu }.Concat(WI).ToArray());
+            osuHost.Open();
+            Encode(osuHost, 2, Svp(osuHost, "ui-confirm.SVP", doc => doc.Descendants("DOCSTATE").Single().Value = "4"));
+            Assert.Contains(osuHost.Journal, s => s.Contains("SMGetOSUCode('10045','2')"));
+            Assert.Contains(osuHost.Journal, s => s.Contains("SMGetOSUCode('10078','1')"));
         }
 
         [Fact]
