@@ -90,15 +90,17 @@ namespace Britevex.Post.Filters
             // PostXmlSchema later relies on ElementSchemaType, which is set only after
             // compilation.
             XmlSchemaSet tempSet = new XmlSchemaSet();
-            tempSet.Add(schema);
             tempSet.ValidationEventHandler += _validationHandler;
             try
             {
+                // Add already reports preprocessing errors (e.g. an unresolved include), so the
+                // handler is attached first.
+                tempSet.Add(schema);
                 tempSet.Compile();
             }
             finally
             {
-                // Detached in finally so the set never keeps the handler if Compile throws.
+                // Detached in finally so the set never keeps the handler if Add or Compile throws.
                 tempSet.ValidationEventHandler -= _validationHandler;
             }
 

@@ -1753,7 +1753,7 @@ namespace Britevex.Post.Filters
 				if (string.IsNullOrEmpty(locationGLN))
 					throw new BaseException("Не указан GLN места хранения");
 				int location = StoreLocationConverter.LocationByGLN(locationGLN);
-				string sql = SqlText.Format("Select Supermag.Documents.GenerateDocNoSrv({0:S},{1:N}) from dual", DocType.Contract, location);
+				string sql = SqlText.Format("Select Supermag.Documents.GenerateDocNoSrv({0:S},{1:N}) from dual", "OC", location);
 				string result = OracleRunner.ExecuteScalar<string>(sql, _connection);
 				return result;
 			}

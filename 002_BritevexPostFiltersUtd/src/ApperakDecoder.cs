@@ -52,6 +52,11 @@ namespace Britevex.Post.Filters.Utd
 				default:
 					throw new BaseException(null, @"Не распознан идентификатор квитанции [{0}{1}]", data.Id.ObjectType, data.Id.ObjectId);
 			}
+			// The state is read, checked and updated under the document lock, so two receipts for
+			// one document cannot both pass the once-only check.
+			using var lockObj = new LockObject(_connection, data.Id, false);
+			if (!lockObj.TryLock())
+				return false;
 			// Reads from the SVDocuments view but updates the document variable table below, so
 			// the status field name must exist in both.
 			string sql =
@@ -137,15 +142,9 @@ namespace Britevex.Post.Filters.Utd
 				default:
 					throw new BaseException(null, @"Не распознан идентификатор квитанции [{0}{1}]", data.Id.ObjectType, data.Id.ObjectId);
 			}
-			// The update runs only after all checks pass and the lock is held, so a failed check
-			// never changes the row.
-			using (var lockObj = new LockObject(_connection, data.Id, false))
-			{
-				if (!lockObj.TryLock())
-					return false;
-				OracleRunner.ExecuteNonQuery(sql, _connection);
-				return true;
-			}
+			// The update runs only after all checks pass, so a failed check never changes the row.
+			OracleRunner.ExecuteNonQuery(sql, _connection);
+			return true;
 		}
 	}
 }

@@ -303,7 +303,9 @@ namespace Britevex.Post.Filters.Utd {
 			if (decoder.IsApperakPackage) {
 				var apperakDecoder = new ApperakDecoder(Connection, postLocationId);
 				var data = ApperakJson.ReadApperak(decoder.FullPackage);
-				apperakDecoder.Decode(data);
+				// As in the XML path, the notice file is removed only after it decodes successfully.
+				if (apperakDecoder.Decode(data))
+					File.Delete(inputPackage);
 				return false;
 			}
 			// Unlike the XML path, a JSON file that is neither receipt, error notice nor document

@@ -265,15 +265,15 @@ namespace BritevexPostFilters.Tests
             string xml = host.Put(1, "ud-aperak.xml");
             var decoded = Decode(host, 1, xml);
             Assert.False(decoded.Result);
-            Assert.Contains("lock UD 00418\nUpdate Zentemex.SMDocUD set ExchangeStatus=128, ExchangeErrorText='Не найден получатель документа с идентификатором 2BM-6311098765-631101001-00009' where DocType='UD' and ID='00418'\nunlock UD 00418", decoded.Journal);
+            Assert.Contains("lock UD 00418\nSelect D.DocState, D.ExchangeStatus, D.CreatedAt, (select GLN from Zentemex.SMClientInfo C where C.ID=D.ClientIndex) as ClientGLN from Zentemex.SVDocumentsUD D where D.ID='00418'\nUpdate Zentemex.SMDocUD set ExchangeStatus=128, ExchangeErrorText='Не найден получатель документа с идентификатором 2BM-6311098765-631101001-00009' where DocType='UD' and ID='00418'\nunlock UD 00418", decoded.Journal);
             Assert.Empty(Directory.GetFiles(host.In(1)));
 
-            // Accepted: Completed; the JSON notice stays in the folder.
+            // Accepted: Completed; the JSON notice is deleted too.
             string json = host.Put(2, "ud-aperak.json");
             decoded = Decode(host, 2, json);
             Assert.False(decoded.Result);
             Assert.Contains("Update Zentemex.SMDocUD set ExchangeStatus=64 where DocType='UD' and ID='00419'", decoded.Journal);
-            Assert.True(File.Exists(json));
+            Assert.False(File.Exists(json));
             Assert.Empty(host.Errors);
 
             // A notice dated otherwise than the document is refused and changes nothing.

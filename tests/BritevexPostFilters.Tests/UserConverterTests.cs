@@ -266,7 +266,7 @@ namespace BritevexPostFilters.Tests
                 Answer("SVDocNoPricePK where Barcode='P1' and ClientIndex=42", "ID", R("PK-1")),
                 Answer("Select C.ID from Supermag.SMContracts", "ID", R("CO-9")),
                 Answer("Select Location from Supermag.SMDocuments where DocType='CO' and ID='CO-9'", "LOCATION", R(6)),
-            }.Concat(new[] { "UI", "WE", "PK", "OE", "PP", "EP", "CO" }.Select(t => Answer("GenerateDocNoSrv('" + t + "',", "ID", R(t + "-100"))));
+            }.Concat(new[] { "UI", "WE", "PK", "OE", "PP", "EP", "OC" }.Select(t => Answer("GenerateDocNoSrv('" + t + "',", "ID", R(t + "-100"))));
             var conn = Connection(answers.ToArray());
             var uc = new UserConverter(conn, 1);
 
@@ -290,8 +290,8 @@ namespace BritevexPostFilters.Tests
             Assert.Equal("PP-100", uc.GenerateDocNoPP("Д-1", "4600000000500", Date));
             Assert.Equal("Select Supermag.Documents.GenerateDocNoSrv('PP',6) from dual", conn.Journal.Last());
             Assert.Equal("EP-100", uc.GenerateDocNoEP("4600000000100"));
-            // The order from a client is numbered with the contract type, as written (DocType.Contract).
-            Assert.Equal("CO-100", uc.GenerateDocNoOC("4600000000100"));
+            // The order from a client is numbered in its own series, not the contracts'.
+            Assert.Equal("OC-100", uc.GenerateDocNoOC("4600000000100"));
         }
     }
 }
