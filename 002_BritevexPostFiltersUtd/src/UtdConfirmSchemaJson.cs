@@ -67,7 +67,7 @@ namespace Britevex.Post.Filters.Utd {
 		
 		/// <summary>
 		/// Loads the schema on first use and fills the flags and nodes. On failure the article key
-		/// falls back to SupplierArticle, so getters guarded by ArticleKey == None do not retry.
+		/// stays None, so getters guarded by ArticleKey == None retry.
 		/// </summary>
 		public void Validate() {
 			try {
@@ -81,9 +81,6 @@ namespace Britevex.Post.Filters.Utd {
 				}
 			}
 			catch (Exception ex) {
-				if (_articleKey == UtdArticleKey.None) {
-					_articleKey = UtdArticleKey.SupplierArticle;
-				}
 				throw new BaseException(ex, "Ошибка анализа схемы {0}", _confirmFileName);
 			}
 		}
@@ -134,8 +131,8 @@ namespace Britevex.Post.Filters.Utd {
 
 
 		/// <summary>
-		/// Checks _itemNode rather than the article key, because after a failed validation the key
-		/// is set while _itemNode can still be null.
+		/// Checks _itemNode rather than the article key; _itemNode is set once the analysis has got
+		/// past the ITEMS checks.
 		/// </summary>
 		public bool UseSpecificationField(string fieldName) {
 			if (_itemNode == null) {
@@ -255,9 +252,8 @@ namespace Britevex.Post.Filters.Utd {
 
 
 		/// <summary>
-		/// Swaps the current key tag for the requested one by plain text replace. Every occurrence
-		/// of the string is replaced, including ones inside other names or values. For example,
-		/// "SUPPLIERARTICLE" contains "ARTICLE".
+		/// Renames the item's key property to the requested tag. Other names holding the tag's text
+		/// stay as they are, and an item field already named as the new tag gives way to the key.
 		/// </summary>
 		public static string SetArticleKey(UtdArticleKey articleKey, string schemaText) {
 			var currentArticleKey = GetArticleKey(schemaText);
@@ -289,7 +285,12 @@ namespace Britevex.Post.Filters.Utd {
 				default:
 					throw new ArgumentException("Недопустимое значение articleKey");
 			}
-			return schemaText.Replace(searchTag, newTag);
+			var schemaJson = new UtdConfirmSchemaJson(JSchema.Parse(schemaText));
+			schemaJson.Validate();
+			var keyNode = schemaJson._itemNode.Properties[searchTag];
+			schemaJson._itemNode.Properties.Remove(searchTag);
+			schemaJson._itemNode.Properties[newTag] = keyNode;
+			return schemaJson.Text;
 		}
 
 

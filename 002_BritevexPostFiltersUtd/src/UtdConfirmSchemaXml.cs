@@ -91,20 +91,14 @@ namespace Britevex.Post.Filters.Utd
             }
             catch (Exception ex)
             {
-                // On failure the key is set to SupplierArticle so that the lazy getters, which
-                // re-validate only while the key is None, do not re-run the failing analysis on
-                // every access.
-                if (_articleKey == UtdArticleKey.None)
-                {
-                    _articleKey = UtdArticleKey.SupplierArticle;
-                }
+                // On failure the key stays None, so the lazy getters run the analysis again.
                 throw new BaseException(ex, "Ошибка анализа схемы {0}", _confirmFileName);
             }
         }
 
 		/// <summary>
-		/// The getters below validate lazily the first time they are read. After a failed Validate
-		/// they return whatever the flags held at that point.
+		/// The getters below validate lazily until a Validate has succeeded, so after a failed one
+		/// they validate again.
 		/// </summary>
 		public UtdArticleKey ArticleKey
 		{
@@ -230,6 +224,7 @@ namespace Britevex.Post.Filters.Utd
 				throw new UserException("Не найден тег «REPLY»");
 			}
 			type = element.SchemaType as XmlSchemaComplexType;
+			node = null;
 			if (type != null)
 			{
 				node = type.Particle as XmlSchemaSequence;
@@ -278,6 +273,7 @@ namespace Britevex.Post.Filters.Utd
 				throw new UserException("Не найден тег «ACCEPTED»");
 			}
 			type = element.SchemaType as XmlSchemaComplexType;
+			node = null;
 			if (type != null)
 			{
 				node = type.Particle as XmlSchemaSequence;
@@ -303,6 +299,7 @@ namespace Britevex.Post.Filters.Utd
 				type = _schema.Items.OfType<XmlSchemaComplexType>().FirstOrDefault(t => t.Name == element.SchemaTypeName.Name);
 			}
 
+			node = null;
 			if (type != null)
 			{
 				node = type.Particle as XmlSchemaSequence;
@@ -421,10 +418,21 @@ namespace Britevex.Post.Filters.Utd
                     break;
                 default: throw new ArgumentException("Недопустимое значение articleKey");
             }
-            // Plain text replacement of every occurrence of the old key name, not only the ITEM
-            // element. For example, switching from ARTICLE to BARCODE also rewrites the ARTICLE
-            // inside SUPPLIERARTICLE, producing SUPPLIERBARCODE.
-            return schemaText.Replace(currArticleKeyText, articleKeyText);
+            // Only the key element of ITEM is renamed, so other names holding the key's text stay as
+            // they are; an ITEM field already named as the new key gives way to it.
+            using (var reader = XmlReader.Create(new StringReader(schemaText), new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
+            {
+                var schemaXml = new UtdConfirmSchemaXml(XmlSchema.Read(reader, null));
+                schemaXml.Validate();
+                var keyElement = schemaXml._itemNode.Items.OfType<XmlSchemaElement>().First(el => el.Name == currArticleKeyText);
+                var element = schemaXml._itemNode.Items.OfType<XmlSchemaElement>().FirstOrDefault(el => el.Name == articleKeyText);
+                if (element != null && element != keyElement)
+                {
+                    schemaXml._itemNode.Items.Remove(element);
+                }
+                keyElement.Name = articleKeyText;
+                return schemaXml.Text;
+            }
 		}
 
 		/// <summary>

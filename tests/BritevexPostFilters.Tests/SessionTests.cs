@@ -214,6 +214,11 @@ namespace BritevexPostFilters.Tests
             Assert.Equal(UtdArticleKey.Barcode, UtdConfirmSchemaXml.GetArticleKey(UtdConfirmSchemaXml.SetArticleKey(UtdArticleKey.Barcode, ui)));
             Assert.Equal(UtdArticleKey.Article, UtdConfirmSchemaXml.GetArticleKey(UtdConfirmSchemaXml.SetArticleKey(UtdArticleKey.Article, ui)));
             Assert.Equal("Некорректная схема", Assert.Throws<BaseException>(() => UtdConfirmSchemaXml.SetArticleKey(UtdArticleKey.Article, "<x/>")).Message);
+            // The BARCODE key of a schema that also declares ARTICLE and BARCODEEXTERNAL gives one ARTICLE.
+            string both = ud.Replace("<xs:element name=\"QUANTITY\"", "<xs:element name=\"ARTICLE\" type=\"xs:string\"/><xs:element name=\"BARCODEEXTERNAL\" type=\"xs:string\"/><xs:element name=\"QUANTITY\"");
+            string article = UtdConfirmSchemaXml.SetArticleKey(UtdArticleKey.Article, both);
+            Assert.Equal(UtdArticleKey.Article, UtdConfirmSchemaXml.GetArticleKey(article));
+            Assert.Equal(2, article.Split("name=\"ARTICLE\"").Length);
 
             // The UD schema takes the UI schema's price fields, then loses the client and location
             // fields of a schema without them.
@@ -238,6 +243,14 @@ namespace BritevexPostFilters.Tests
             Assert.Equal(UtdArticleKey.None, UtdConfirmSchemaJson.GetArticleKey("{\"properties\": {}}"));
             Assert.Equal(UtdArticleKey.Article, UtdConfirmSchemaJson.GetArticleKey(UtdConfirmSchemaJson.SetArticleKey(UtdArticleKey.Article, ud)));
             Assert.Equal("Некорректная схема", Assert.Throws<BaseException>(() => UtdConfirmSchemaJson.SetArticleKey(UtdArticleKey.Barcode, "{")).Message);
+            // The BARCODE key of a schema that also declares ARTICLE and BARCODEEXTERNAL gives one ARTICLE.
+            const string ItemFields = "properties.PACKAGE.properties.REPLY.items.properties.ACCEPTED.properties.ITEMS.items.properties";
+            var both = JObject.Parse(ud);
+            both.SelectToken(ItemFields)["ARTICLE"] = both.SelectToken(ItemFields)["BARCODEEXTERNAL"] = new JObject(new JProperty("type", "string"));
+            string article = UtdConfirmSchemaJson.SetArticleKey(UtdArticleKey.Article, both.ToString());
+            Assert.Equal(UtdArticleKey.Article, UtdConfirmSchemaJson.GetArticleKey(article));
+            var duplicates = new JsonLoadSettings { DuplicatePropertyNameHandling = DuplicatePropertyNameHandling.Error };
+            Assert.NotNull(JObject.Parse(article, duplicates).SelectToken(ItemFields + ".BARCODEEXTERNAL"));
 
             var target = new UtdConfirmSchemaJson(Schemas, "UD");
             target.SetOptionalFields(new UtdConfirmSchemaJson(Schemas, "UI"));
